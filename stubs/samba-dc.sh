@@ -4,7 +4,7 @@
 # It stops the controller it started before. The administrator's password is $LOGON_PASSWORD.
 set -e
 dir=/tmp/adrestore-dc
-[ -f $dir/samba.pid ] && kill $(cat $dir/samba.pid) && sleep 2
+[ -f $dir/samba.pid ] && kill $(cat $dir/samba.pid) 2>/dev/null && sleep 2
 rm -rf $dir
 grep -q dc1.corp.example /etc/hosts || echo "127.0.0.1 dc1.corp.example corp.example" >> /etc/hosts
 samba-tool domain provision --realm=CORP.EXAMPLE --domain=CORP --host-name=dc1 --server-role=dc \
