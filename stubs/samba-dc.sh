@@ -1,7 +1,6 @@
 #!/bin/bash
-# Stand-in for the domain's controller: starts, each time afresh, the domain corp.example on a Samba AD
-# domain controller (Debian's samba) on loopback, and makes tombstones by deleting what it creates.
-# It stops the controller it started before. The administrator's password is $LOGON_PASSWORD.
+# Stand-in for the domain's controller: starts afresh, in place of the last, a Samba AD controller for corp.example
+# on loopback, and makes tombstones by deleting what it creates. The administrator's password is $LOGON_PASSWORD.
 set -e
 dir=/tmp/adrestore-dc
 [ -f $dir/samba.pid ] && kill $(cat $dir/samba.pid) 2>/dev/null && sleep 2
@@ -16,7 +15,7 @@ tool() { samba-tool "$@" -H ldap://127.0.0.1 -U Administrator --password="$LOGON
 until tool ou create OU=Sales; do sleep 1; done
 tool user create jsmith "$LOGON_PASSWORD" --userou=OU=Sales
 tool group add Managers --groupou=OU=Sales
-tool ou create OU=Temp
+tool ou create 'OU=Temp\, (EU)*\\x'
 tool user delete jsmith
 tool group delete Managers
-tool ou delete OU=Temp
+tool ou delete 'OU=Temp\, (EU)*\\x'

@@ -61,9 +61,9 @@ namespace ADRestore.NET.Tests
         [Fact]
         public void ReanimateWithCredentialsRestoresAnOrganizationalUnit()
         {
-            Tombstone unit = Find( "Temp" );
+            Tombstone unit = Find( @"Temp\, (EU)*\\x" );
             Assert.True( unit.Reanimate( Server, "Administrator", Environment.GetEnvironmentVariable( "LOGON_PASSWORD" ), "corp.example" ), unit.LastError );
-            Assert.Equal( "Successfully restored object: ou=Temp,DC=corp,DC=example", unit.LastError );
+            Assert.Equal( @"Successfully restored object: ou=Temp\, (EU)*\\x,DC=corp,DC=example", unit.LastError );
         }
 
         [Fact]
@@ -72,7 +72,9 @@ namespace ADRestore.NET.Tests
             Tombstone unknown = new Tombstone( new TombstoneHelper( new DirectoryEntry( "LDAP://" + Server ) ).DeletedObjectsContainer, "nosuch" );
             Assert.False( unknown.Reanimate( Server ) );
             Assert.Equal( "Error: Failed to locate the tombstone", unknown.LastError );
-            Assert.ThrowsAny<Exception>( () => Find( "Managers" ).Reanimate( Server, "Administrator", "wrong", "corp.example" ) );
+            Tombstone group = Find( "Managers" );
+            Assert.False( group.Reanimate( Server, "Administrator", "wrong", "corp.example" ) );
+            Assert.Equal( "Invalid Credentials", group.LastError );
         }
     }
 }

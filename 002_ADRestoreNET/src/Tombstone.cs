@@ -2,6 +2,7 @@ using System;
 using System.DirectoryServices;
 using System.DirectoryServices.Protocols;
 using System.Net;
+using System.Text.RegularExpressions;
 
 
 namespace ADRestore.NET
@@ -55,7 +56,7 @@ namespace ADRestore.NET
             try
             {
                 string [] attributesToLoad = new string[] { "cn", "ou", "objectClass", "objectSid", "lastKnownParent", "distinguishedName", "sAMAccountName", "whenCreated", "whenChanged", "uSNCreated", "uSNChanged" };
-                DirectorySearcher ds = new DirectorySearcher( deletedObjectsContainer, "(&(isDeleted=TRUE)(name="+ name + "*))", attributesToLoad, System.DirectoryServices.SearchScope.OneLevel );
+                DirectorySearcher ds = new DirectorySearcher( deletedObjectsContainer, "(&(isDeleted=TRUE)(name="+ Regex.Replace( name, @"\\([^0-9A-Fa-f])|[*()]", m => string.Format( "\\{0:x2}", (int)m.Value[m.Value.Length - 1] ) ) + "*))", attributesToLoad, System.DirectoryServices.SearchScope.OneLevel );
                 ds.Tombstone = true;
                 _sr = ds.FindOne();
 
@@ -90,7 +91,6 @@ namespace ADRestore.NET
 
             using ( LdapConnection myconnection = new LdapConnection( new LdapDirectoryIdentifier(servername), netcreds, AuthType.Negotiate ) )
             {
-                myconnection.Bind();
                 myconnection.SessionOptions.ProtocolVersion = 3;
                 DirectoryAttributeModification deleteMarkLoader = new DirectoryAttributeModification();
                 deleteMarkLoader.Name = "isDELETED";
@@ -99,11 +99,11 @@ namespace ADRestore.NET
                 switch ( _objectClass.ToLower() )
                 {
                     case "organizationalunit":
-                        RDN = string.Format( "ou={0}", _sr.Properties["ou"][0].ToString().Split( '\n' )[0] );
+                        RDN = string.Format( "ou={0}", Regex.Replace( _sr.Properties["ou"][0].ToString().Split( '\n' )[0], @"[,\\#+<>;""=]", @"\$0" ) );
                         break;
 
                     default:
-                        RDN = string.Format( "cn={0}", _sr.Properties["cn"][0].ToString().Split( '\n' )[0] );
+                        RDN = string.Format( "cn={0}", Regex.Replace( _sr.Properties["cn"][0].ToString().Split( '\n' )[0], @"[,\\#+<>;""=]", @"\$0" ) );
                         break;
                 }
                 string recoveryDN = string.Format( "{0},{1}", RDN, _sr.Properties["lastKnownParent"][0] );
@@ -121,6 +121,7 @@ namespace ADRestore.NET
 
                 try
                 {
+                    myconnection.Bind();
                     ModifyResponse response = (ModifyResponse)myconnection.SendRequest( request );
                     if ( response.ResultCode != ResultCode.Success )
                     {

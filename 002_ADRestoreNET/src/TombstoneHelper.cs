@@ -62,7 +62,7 @@ namespace ADRestore.NET
                 SearchResultCollection src = ds.FindAll();
                 foreach ( SearchResult sr in src )
                 {
-                    string tombstoneName = sr.GetDirectoryEntry().Name.Split( '=' )[1];
+                    string tombstoneName = sr.GetDirectoryEntry().Name.Split( new[] { '=' }, 2 )[1];
                     Tombstone tombstone = new Tombstone( _delObjContainerDE, tombstoneName );
                     _tombstoneList.Add( tombstone );
                 }

@@ -142,7 +142,6 @@ namespace System.DirectoryServices.ActiveDirectory
         public IEnumerable<DomainController> DomainControllers => Ldap.Search(GetDirectoryEntry().Path, "(primaryGroupID=516)", new[] { "dNSHostName" },
             SearchScope.Subtree).Select(result => new DomainController { Name = result.Properties["dNSHostName"][0].ToString() });
 
-        // As on a domain member, the user's domain name stands for the domain that USERDNSDOMAIN names.
         public static Domain GetDomain(DirectoryContext context)
         {
             string name = context.Name == Environment.UserDomainName ? Environment.GetEnvironmentVariable("USERDNSDOMAIN") : context.Name;
