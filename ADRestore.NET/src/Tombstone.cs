@@ -12,7 +12,7 @@ namespace ADRestore.NET
         private SearchResult _sr;
 
         private string _sAMAccountName;
-        private string _lastKnowParent;
+        private string _lastKnownParent;
         private string _objectClass;
         private string _lastError;
         private string _name;
@@ -26,7 +26,7 @@ namespace ADRestore.NET
 
         public string LastKnownParent
         {
-            get { return _lastKnowParent; }
+            get { return _lastKnownParent; }
         }
 
         public string ObjectClass
@@ -60,7 +60,7 @@ namespace ADRestore.NET
                 ds.Tombstone = true;
                 _sr = ds.FindOne();
 
-                _lastKnowParent = _sr.Properties["lastknownparent"][0].ToString();
+                _lastKnownParent = _sr.Properties["lastknownparent"][0].ToString();
                 _objectClass = GetObjectClass( _sr.Properties["objectclass"] );
                 _sAMAccountName = _sr.Properties["samaccountname"][0].ToString();
             }
@@ -92,9 +92,9 @@ namespace ADRestore.NET
             using ( LdapConnection myconnection = new LdapConnection( new LdapDirectoryIdentifier(servername), netcreds, AuthType.Negotiate ) )
             {
                 myconnection.SessionOptions.ProtocolVersion = 3;
-                DirectoryAttributeModification deleteMarkLoader = new DirectoryAttributeModification();
-                deleteMarkLoader.Name = "isDELETED";
-                deleteMarkLoader.Operation = DirectoryAttributeOperation.Delete;
+                DirectoryAttributeModification removeIsDeleted = new DirectoryAttributeModification();
+                removeIsDeleted.Name = "isDELETED";
+                removeIsDeleted.Operation = DirectoryAttributeOperation.Delete;
                 string RDN;
                 switch ( _objectClass.ToLower() )
                 {
@@ -113,7 +113,7 @@ namespace ADRestore.NET
                 change.Add( recoveryDN );
 
                 DirectoryAttributeModification[] modifications = new DirectoryAttributeModification[2];
-                modifications[0] = deleteMarkLoader;
+                modifications[0] = removeIsDeleted;
                 modifications[1] = change;
 
                 ModifyRequest request = new ModifyRequest( _sr.Properties["distinguishedName"][0].ToString(), modifications );
