@@ -93,7 +93,7 @@ namespace ADRestore.NET
             {
                 myconnection.SessionOptions.ProtocolVersion = 3;
                 DirectoryAttributeModification removeIsDeleted = new DirectoryAttributeModification();
-                removeIsDeleted.Name = "isDELETED";
+                removeIsDeleted.Name = "isDeleted";
                 removeIsDeleted.Operation = DirectoryAttributeOperation.Delete;
                 string RDN;
                 switch ( _objectClass.ToLower() )

@@ -57,7 +57,6 @@ namespace ADRestore.NET
                 ds.SearchRoot = _delObjContainerDE;
                 ds.Tombstone = true;
                 ds.Filter = "(&(|(objectclass=user)(objectclass=computer)(objectclass=group)(objectclass=organizationalunit)(objectclass=container))(!name=Deleted Objects))";
-                ds.Tombstone = true;
                 ds.PageSize = 1000;
                 SearchResultCollection src = ds.FindAll();
                 foreach ( SearchResult sr in src )

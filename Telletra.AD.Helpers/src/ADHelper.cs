@@ -68,7 +68,7 @@ namespace Telletra.AD.Helpers
 
         public static void SetNewAdsPath(DirectoryEntry entry, string dn)
         {
-              IAdsPathname pathName = (IAdsPathname)(object)new Pathname();
+              IAdsPathname pathName = (IAdsPathname)new Pathname();
               pathName.Set(entry.Path, (int)AdsPathType.ADS_SETTYPE_FULL);
               pathName.Set(dn, (int)AdsPathType.ADS_SETTYPE_DN);
               entry.Path = pathName.Retrieve((int)AdsPathType.ADS_FORMAT_X500);
